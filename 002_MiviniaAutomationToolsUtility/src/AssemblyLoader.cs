@@ -84,7 +84,7 @@ namespace Mivinia.AutomationTools.Utility
 				// A failure is logged with the last Win32 error, and the remaining directories are
 				// still added.
 				if(!Kernel32.AddDllDirectory(path))
-					Logger.Write("AddDllDirectory('" + path + "') failed", typeof(AssemblyLoader), nameof(SetNativeDllSearchDirectory), new Win32Exception(Marshal.GetLastWin32Error()));
+					Logger.Write("AddDllDirectory('" + path + "') failed", typeof(AssemblyLoader), nameof(AddNativeDllSearchDirectory), new Win32Exception(Marshal.GetLastWin32Error()));
 			}
 		}
 	}

@@ -13,7 +13,7 @@ namespace Mivinia.AutomationTools.Utility
 {
     /// <summary>
     /// Holds a script's source, references and output options. Changing text, references, in-memory
-    /// mode or output path marks the project as needing compilation; changing AllowUnsafe does not.
+    /// mode, output path or AllowUnsafe marks the project as needing compilation.
     /// </summary>
     public class CSharpCompiler
     {
@@ -139,6 +139,8 @@ namespace Mivinia.AutomationTools.Utility
                 {
                     allowUnsafe = value;
                     EventHandlerHelper.RaiseEvent(AllowUnsafeChanged, this);
+                    ProjectNeedsCompilation = true;
+                    EventHandlerHelper.RaiseEvent(ProjectModified, this);
                 }
             }
         }

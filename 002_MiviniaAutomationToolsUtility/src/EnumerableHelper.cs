@@ -133,52 +133,52 @@ namespace Mivinia.AutomationTools.Utility
             return enumerator.MoveNext();
         }
 
+        /// <summary>
+        /// Joins the strings with the separator between each two.
+        /// </summary>
+        public static string Concatenate(this IEnumerable<string> collection, string separator)
+        {
+            return string.Join(separator, collection);
+        }
+
+        /// <summary>
+        /// Copies a non-generic sequence into a typed collection; an item of another type throws
+        /// InvalidCastException.
+        /// </summary>
+        public static ICollection<T> ToCollection<T>(this IEnumerable collection)
+        {
+            return new List<T>(collection.Cast<T>());
+        }
+
         public static double LinearInterpolate(this IEnumerable<IPoint2D<double>> tableFunction, double x)
         {
-            // OrderBy is deferred, so each GetEnumerator call below sorts the input again.
+            // OrderBy is deferred; the input is sorted when the loop below starts.
             IOrderedEnumerable<IPoint2D<double>> sortedList = tableFunction.OrderBy(p => p.X);
 
             // The previous point is used to compute the function's value, because of it's lower value of X coordinate.
             IPoint2D<double> previousPoint = null;
             IPoint2D<double> currentPoint = null;
 
+            // Stops at the first segment whose right end is at or past x. Before the table that is
+            // the first segment; past it the loop ends on the last one, which extrapolates.
             IEnumerator<IPoint2D<double>> enumerator = sortedList.GetEnumerator();
             while (enumerator.MoveNext())
             {
-                if (x > enumerator.Current.X)
+                previousPoint = currentPoint;
+                currentPoint = enumerator.Current;
+
+                if (previousPoint != null && x <= currentPoint.X)
                 {
-                    IPoint2D<double> curPoint = enumerator.Current;
-                    if (enumerator.MoveNext())
-                    {
-                        previousPoint = curPoint;
-                        currentPoint = enumerator.Current;
-                    }
-                    else
-                    {
-                        currentPoint = curPoint;
-                    }
-
-                    return previousPoint.Y + ((currentPoint.Y - previousPoint.Y) / (currentPoint.X - previousPoint.X) * (x - previousPoint.X));
+                    break;
                 }
-
-                previousPoint = enumerator.Current;
             }
 
-            enumerator = sortedList.GetEnumerator();
-
-            // An empty table ends here with an exception.
-            if (!enumerator.MoveNext())
+            // An empty table or a single point ends here with an exception.
+            if (previousPoint == null)
             {
                 throw new Exception("List contains too few elements");
             }
 
-            previousPoint = enumerator.Current;
-            if (!enumerator.MoveNext())
-            {
-                throw new Exception("List contains too few elements");
-            }
-
-            currentPoint = enumerator.Current;
             return previousPoint.Y + ((currentPoint.Y - previousPoint.Y) / (currentPoint.X - previousPoint.X) * (x - previousPoint.X));
         }
     }

@@ -148,9 +148,9 @@ namespace Mivinia.AutomationTools.Utility
 
         private void DequeueInternal(int count)
         {
-            // A count of zero or less removes nothing. A count at or above the maximum clears the
-            // queue instead of dequeuing one item at a time.
-            if (count < this.maximumSize)
+            // A count of zero or less removes nothing. A count at or above the number of items held
+            // clears the queue instead of dequeuing one item at a time.
+            if (count < this.queue.Count)
             {
                 for (int i = 0; i < count; i++)
                 {

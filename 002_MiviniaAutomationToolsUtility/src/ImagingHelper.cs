@@ -192,7 +192,7 @@ namespace Mivinia.AutomationTools.Utility
 		{
 			// The weights sum to 1, so brightness stays within [0, 1] for clamped channels and
 			// white gives 1.
-			return (0.11f * color.R) + (0.59f * color.G) + (0.3f * color.B);
+			return (0.3f * color.R) + (0.59f * color.G) + (0.11f * color.B);
 		}
 		/// <summary>
 		/// Converts the 'sourceBitmap' to 'destinationBitmap'.

@@ -274,13 +274,11 @@ namespace Mivinia.AutomationTools.Utility
             sb.Append(indent);
             sb.AppendLine("{");
 
-            // This test uses public fields only, while the loop below lists all fields. A type
-            // with only non-public fields therefore gets no FIELDS section.
-            var fields = typeInfo.GetFields().Where(m => !m.IsSpecialName);
+            var fields = typeInfo.GetFields(bindingFlags).Where(m => !m.IsSpecialName);
             if (fields.Any())
             {
                 sb.AppendLine(indent2 + "// ------ FIELDS ------");
-                foreach (var item in typeInfo.GetFields(bindingFlags).Where(m => !m.IsSpecialName))
+                foreach (var item in fields)
                     sb.AppendLine(item.GenerateCode(indent2) ?? "");
                 sb.AppendLine();
             }

@@ -217,8 +217,8 @@ namespace Mivinia.AutomationTools.Utility
         }
 
         /// <summary>
-        /// The action runs up to numberOfAttempts + 1 times, because the exception is rethrown only
-        /// once the counter goes past the limit.
+        /// The action runs up to numberOfAttempts times, periodMilliseconds apart; the exception of
+        /// the last attempt is rethrown.
         /// </summary>
         public static void TryNTimes(int numberOfAttempts, int periodMilliseconds, Action action)
         {
@@ -235,9 +235,11 @@ namespace Mivinia.AutomationTools.Utility
                 }
                 catch
                 {
-                    if (++currentAttempt > numberOfAttempts)
+                    if (++currentAttempt >= numberOfAttempts)
                         throw;
                 }
+
+                Thread.Sleep(periodMilliseconds);
             }
         }
 

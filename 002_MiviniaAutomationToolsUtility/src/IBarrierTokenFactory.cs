@@ -1,0 +1,7 @@
+namespace Mivinia.AutomationTools.Utility {
+
+    public interface IBarrierTokenFactory {
+
+        IBarrierToken CreateToken();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Mivinia.AutomationTools.Utility
+{
+    /// <summary>
+    /// Marks an operation that reports progress and time.
+    /// </summary>
+    public interface IOperationMaker
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Mivinia.AutomationTools.Utility
+{
+    public enum OperationMakerStatusEnum
+    {
+        Idle,
+        Running,
+        Paused
+    }
+}
