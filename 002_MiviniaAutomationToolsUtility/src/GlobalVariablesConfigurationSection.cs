@@ -125,20 +125,28 @@ namespace Mivinia.AutomationTools.Utility
         }
 
         /// <summary>
+        /// The configuration the section was read from or added to, which the self-repairing
+        /// getters above and the setters of GlobalVariables save. Mono's ConfigurationElement has no
+        /// CurrentConfiguration, so the section keeps its own.
+        /// </summary>
+        public new System.Configuration.Configuration CurrentConfiguration { get; private set; }
+
+        /// <summary>
         /// When the section is absent, a default one is added under sectionName and saved, so later
         /// lookups find it.
         /// </summary>
         public static GlobalVariablesConfigurationSection GetConfigurationSection()
         {
-            GlobalVariablesConfigurationSection configurationSection = ConfigurationHelper.GetConfigurationSection<GlobalVariablesConfigurationSection>(sectionName);
+            System.Configuration.Configuration configuration = ConfigurationHelper.GetConfiguration();
+            GlobalVariablesConfigurationSection configurationSection = configuration.GetSection(sectionName) as GlobalVariablesConfigurationSection;
             if (configurationSection == null)
             {
                 configurationSection = CreateDefaultSection();
-                System.Configuration.Configuration configuration = ConfigurationHelper.GetConfiguration();
                 configuration.Sections.Add(sectionName, configurationSection);
                 configuration.Save();
             }
 
+            configurationSection.CurrentConfiguration = configuration;
             return configurationSection;
         }
 
