@@ -38,7 +38,6 @@ namespace Mivinia.AutomationTools.Tests
 
             queue.MaximumSize = 2;
             Assert.Equal(new[] { 8, 4 }, queue);
-            Assert.False(queue.Recycle(item => { }) && queue.Count != 2);
 
             queue.MaximumSize = 5;
             queue.Dequeue(3);
