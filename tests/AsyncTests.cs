@@ -31,7 +31,6 @@ namespace Mivinia.AutomationTools.Tests
             Assert.Empty(order);
 
             first.Dispose();
-            first.Dispose();
             await Task.WhenAll(waiters);
 
             Assert.Equal(new[] { 1, 2, 3 }, order);

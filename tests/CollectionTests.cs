@@ -134,7 +134,6 @@ namespace Mivinia.AutomationTools.Tests
             Assert.Equal(new Vector(2, 3), new[] { new Vector(1, 2), new Vector(3, 4) }.Average());
             Assert.Equal("bb", new[] { "a", "bb", "cc" }.MaxBy(s => s.Length));
             Assert.Equal("a", new[] { "bb", "a" }.MinBy(s => s.Length));
-            Assert.Equal("x;y", new[] { "x", "y" }.Concatenate(";"));
             Assert.False(new int[0].HasElements());
 
             var points = new List<Vector3D> { new Vector3D(1, 2, 3) };

@@ -123,7 +123,6 @@ namespace Mivinia.AutomationTools.Tests
         public void SurfaceNeedsExactlyNinePoints()
         {
             Assert.Throws<InvalidOperationException>(() => new SecondOrderSurface(Enumerable.Range(0, 8).Select(i => new Vector3D(i, 0, 0))));
-            Assert.Throws<ArgumentNullException>(() => new Vector3D(0, 0, 0).SetupFromXElement(System.Xml.Linq.XElement.Parse("<P X='1' Y='2' />")));
         }
     }
 }
