@@ -101,6 +101,8 @@ namespace Mivinia.AutomationTools.Tests
             Directory.CreateDirectory(Path.Combine(directory, "sub"));
             var missing = Path.Combine(directory, "missing");
 
+            AssemblyLoader.SetNativeDllSearchDirectory(missing);
+            Assert.Equal(missing, ReadDllDirectory());
             AssemblyLoader.SetNativeDllSearchDirectory(directory);
             Assert.Equal(directory, ReadDllDirectory());
 

@@ -77,6 +77,9 @@ namespace Mivinia.AutomationTools.Tests
             var source = new OperationTokenSource();
             var barrier = source.BarrierTokenFactory.CreateToken();
             var child = barrier.Clone();
+            var callbacks = new List<string>();
+            source.CallbackToken.Pause += () => { lock (callbacks) callbacks.Add("pause"); return Task.CompletedTask; };
+            source.CallbackToken.Resume += () => { lock (callbacks) callbacks.Add("resume"); return Task.CompletedTask; };
 
             var pause = source.Pause();
             await Task.Delay(50);
@@ -92,6 +95,7 @@ namespace Mivinia.AutomationTools.Tests
             await source.Resume();
             await checkpoint.WithTimeout(5000);
             Assert.False(source.IsPaused);
+            Assert.Equal(new[] { "pause", "resume" }, callbacks);
 
             pause = source.Pause();
             var waiting = barrier.EnsureContinuationPermitted();
@@ -100,6 +104,41 @@ namespace Mivinia.AutomationTools.Tests
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => waiting.WithTimeout(5000));
             Assert.True(source.IsCancellationRequested);
             await Assert.ThrowsAsync<InvalidOperationException>(() => source.Pause());
+        }
+
+        [Fact]
+        public async Task BarrierAwaitingAChildDoesNotHoldUpAPause()
+        {
+            var source = new OperationTokenSource();
+            var barrier = source.BarrierTokenFactory.CreateToken();
+            var childRelease = new TaskCompletionSource<bool>();
+
+            var parent = barrier.AwaitChildOperation(() => childRelease.Task);
+            await source.Pause().WithTimeout(5000);
+
+            childRelease.SetResult(true);
+            await Task.Delay(50);
+            Assert.False(parent.IsCompleted);
+
+            await source.Resume();
+            await parent.WithTimeout(5000);
+        }
+
+        [Fact]
+        public async Task FixAttemptReportsItsOutcome()
+        {
+            var source = new OperationTokenSource();
+            var generated = new List<Exception>();
+            var outcomes = new List<Task<(bool Success, Exception Exception)>>();
+            source.ExceptionGenerated += (s, e) => generated.Add(e);
+            source.TryingFixException += (s, e) => outcomes.Add(e.TryFixTask);
+
+            Assert.True(await source.ExceptionReporter.ReportExceptionAndTryFix(new InvalidOperationException("fault"), () => Task.CompletedTask));
+            Assert.False(await source.ExceptionReporter.ReportExceptionAndTryFix(new InvalidOperationException("fault"), () => throw new TimeoutException("fix failed")));
+
+            Assert.True((await outcomes[0]).Success);
+            Assert.IsType<TimeoutException>((await outcomes[1]).Exception);
+            Assert.IsType<TimeoutException>(Assert.Single(generated));
         }
 
         [Fact]
