@@ -10,9 +10,6 @@ namespace Mivinia.AutomationTools.Utility
 		/// </summary>
 		public static void ApplySimpleMovingAverageFilter(this double[,] data, int halfInterval)
 		{
-			Requires.NotNull(data, nameof(data));
-			Requires.NotNegative(halfInterval, nameof(halfInterval));
-
 			int width = data.GetLength(0);
 			int height = data.GetLength(1);
 			var source = (double[,])data.Clone();
