@@ -56,9 +56,20 @@ namespace Mivinia.AutomationTools.Tests
 
             raised.Clear();
             rect.DiameterX = 40;
-            Assert.Equal(new[] { "Rect", "X", "Width" }, raised);
+            Assert.Equal(new[] { "Rect", "X", "Width", "Right" }, raised);
             Assert.Equal(25, rect.CenterX);
             Assert.Equal(new Rect(5, 0, 40, 10), (Rect)rect);
+
+            rect.BottomChanged += (s, e) => raised.Add("Bottom");
+            rect.DiameterXChanged += (s, e) => raised.Add("DiameterX");
+            rect.DiameterYChanged += (s, e) => raised.Add("DiameterY");
+            raised.Clear();
+            rect.DiameterY = 20;
+            Assert.Equal(new[] { "Rect", "Bottom", "DiameterY" }, raised);
+
+            raised.Clear();
+            rect.Rect = new Rect(0, 0, 1, 1);
+            Assert.Equal(new[] { "Rect", "X", "Width", "Right", "Bottom", "DiameterX", "DiameterY" }, raised);
         }
 
         [Fact]

@@ -152,10 +152,31 @@ namespace Mivinia.AutomationTools.Tests
                 AssertNear(0.2, bitmap.GetPixel(0, 0).R);
 
                 other.NormalizeIllumination(new double[,] { { 0.8 }, { 1 }, { 0.25 } });
-                AssertNear(0.5, other.GetPixel(0, 0).R);
-                AssertNear(0.5, other.GetPixel(2, 0).R);
+                AssertNear(1, other.GetPixel(0, 0).R);
+                AssertNear(0, other.GetPixel(1, 0).R);
+                AssertNear(1, other.GetPixel(2, 0).R);
                 Assert.Throws<InvalidOperationException>(() => other.NormalizeIllumination(new double[2, 1]));
             }));
+        }
+
+        [Fact]
+        public void ToneCorrectionStretchesTheDarkestAndBrightestPixelsOnly()
+        {
+            WithBitmap(PixelFormat.Gray8, 8, 3, 1, bitmap =>
+            {
+                bitmap.SetPixel(0, 0, Gray(0.2f));
+                bitmap.SetPixel(1, 0, Gray(0.6f));
+                bitmap.SetPixel(2, 0, Gray(0.4f));
+                bitmap.MakeToneCorrection();
+                AssertNear(0, bitmap.GetPixel(0, 0).R);
+                AssertNear(1, bitmap.GetPixel(1, 0).R);
+                AssertNear(0.5, bitmap.GetPixel(2, 0).R);
+
+                for (int i = 0; i < 3; i++)
+                    bitmap.SetPixel(i, 0, Gray(0.4f));
+                bitmap.MakeToneCorrection();
+                AssertNear(0.4, bitmap.GetPixel(1, 0).R);
+            });
         }
     }
 }

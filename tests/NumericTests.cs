@@ -49,6 +49,9 @@ namespace Mivinia.AutomationTools.Tests
                 Assert.Equal(4700, "4.7 kOhm".ParseEngineering(), 9);
                 Assert.Equal(2.2e-6, "2.2uF".ParseEngineering(), 15);
                 Assert.Equal(3e-3, "3 mV".ParseEngineering(), 12);
+                Assert.Equal(4.7e-4, "470u".ParseEngineering(), 15);
+                Assert.Equal(220, "220 Ohm".ParseEngineering());
+                Assert.Equal(5, "5 Hz".ParseEngineering());
                 Assert.Equal(3e6, "3 MV".ParseEngineering(), 6);
                 Assert.Equal(-12, "-12".ParseEngineering());
                 Assert.Equal(0.00047, 0.00047.ToEngineering(2, "A").ParseEngineering(), 12);
@@ -117,6 +120,20 @@ namespace Mivinia.AutomationTools.Tests
 
             restored.AssignFrom(surface);
             Assert.Equal(surface.GetZ(0.5, 0.5), restored.GetZ(0.5, 0.5), 9);
+        }
+
+        [Fact]
+        public void SurfaceWithoutAZSquaredTermFitsRealValuedPoints()
+        {
+            var paraboloid = new[] { (0, 0), (1, 0), (0, 1), (1, 1), (2, 1), (-1, 2), (2, -1), (-2, -2), (3, 1) }
+                .Select(p => new Vector3D(p.Item1, p.Item2, p.Item1 * p.Item1 + 2 * p.Item2 * p.Item2 + 3));
+            var surface = new SecondOrderSurface(paraboloid);
+            Assert.Equal(5.75, surface.GetZ(1.5, -0.5), 6);
+            Assert.Equal(9, surface.GetZ(2, 1), 6);
+
+            var plane = new[] { (0.5, 0.2), (1.3, -0.7), (-0.4, 1.1), (2.2, 0.3), (-1.7, -0.9), (0.9, 1.8), (-2.1, 0.6), (1.6, -1.9), (-0.3, -1.4) }
+                .Select(p => new Vector3D(p.Item1, p.Item2, 2 * p.Item1 - 3 * p.Item2 + 1));
+            Assert.Equal(5.5, new SecondOrderSurface(plane).GetZ(1.5, -0.5), 6);
         }
 
         [Fact]

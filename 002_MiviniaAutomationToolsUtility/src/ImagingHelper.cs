@@ -286,8 +286,8 @@ namespace Mivinia.AutomationTools.Utility
 		/// <param name="bitmap">The image data object.</param>
 		public static void MakeToneCorrection(this BitmapWrapper bitmap)
 		{
-			float min = 0;
-			float max = 1;
+			float min = 1;
+			float max = 0;
 
 			for (int i = 0; i < bitmap.Width; i++)
 			{
@@ -299,6 +299,9 @@ namespace Mivinia.AutomationTools.Utility
 					if (brightness < min) min = brightness;
 				}
 			}
+
+			// A uniform image has no spread to stretch.
+			if (min == max) return;
 
 			bitmap.MakeToneCorrection(new Range<float>(min, max, false, false));
 		}

@@ -143,9 +143,9 @@ namespace Mivinia.AutomationTools.Utility
 
 			var result = str_value.Substring(0, lastDigit + 1).Parse<double>();
 
-			// Whitespace is skipped, the first recognised prefix letter decides the scale, and
-			// other characters are passed over. Case matters for M (mega) and m (milli), while k
-			// and n are accepted in either case.
+			// Whitespace is skipped, and the first character after it is the prefix, where
+			// ToEngineering writes it. Case matters for M (mega) and m (milli), while k and n are
+			// accepted in either case.
 			for (int i = lastDigit + 1; i < str_value.Length; i++)
 			{
 				if (char.IsWhiteSpace(str_value[i]))
@@ -184,9 +184,12 @@ namespace Mivinia.AutomationTools.Utility
 					case 'f':
 						return result * 1e-15;
 				}
+
+				break;
 			}
 
-			// No prefix letter was found, so the number is returned unscaled.
+			// That character is no prefix letter, or there is none, so the number is returned
+			// unscaled. "220 Ohm" gives 220.
 			return result;
 		}
 		#endregion

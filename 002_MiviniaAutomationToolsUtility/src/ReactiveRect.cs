@@ -56,8 +56,12 @@ namespace Mivinia.AutomationTools.Utility
 				EventHandlerHelper.RaiseEvent(YChanged, this);
 				EventHandlerHelper.RaiseEvent(WidthChanged, this);
 				EventHandlerHelper.RaiseEvent(HeightChanged, this);
+				EventHandlerHelper.RaiseEvent(RightChanged, this);
+				EventHandlerHelper.RaiseEvent(BottomChanged, this);
 				EventHandlerHelper.RaiseEvent(CenterXChanged, this);
 				EventHandlerHelper.RaiseEvent(CenterYChanged, this);
+				EventHandlerHelper.RaiseEvent(DiameterXChanged, this);
+				EventHandlerHelper.RaiseEvent(DiameterYChanged, this);
 			}
 		}
 		/// <summary>
@@ -231,6 +235,7 @@ namespace Mivinia.AutomationTools.Utility
 
 					EventHandlerHelper.RaiseEvent(XChanged, this);
 					EventHandlerHelper.RaiseEvent(WidthChanged, this);
+					EventHandlerHelper.RaiseEvent(RightChanged, this);
 					EventHandlerHelper.RaiseEvent(DiameterXChanged, this);
 				}
 			}
@@ -251,6 +256,7 @@ namespace Mivinia.AutomationTools.Utility
 
 					EventHandlerHelper.RaiseEvent(YChanged, this);
 					EventHandlerHelper.RaiseEvent(HeightChanged, this);
+					EventHandlerHelper.RaiseEvent(BottomChanged, this);
 					EventHandlerHelper.RaiseEvent(DiameterYChanged, this);
 				}
 			}

@@ -96,6 +96,10 @@ namespace Mivinia.AutomationTools.Utility
 				);
 			}
 
+			// A pivot below this tolerance, relative to the largest entry, counts as zero, since
+			// rounding leaves near 1e-16 where exact arithmetic gives zero.
+			double tolerance = 1e-12 * lines.Max(line => line.Max(Math.Abs));
+
 			// Gaussian elimination with partial pivoting
 			for(int column = 0; column < 9; column++)
 			{
@@ -109,13 +113,13 @@ namespace Mivinia.AutomationTools.Utility
 				Line l = new Line();
 				// Fixes the scale by setting the z² coefficient to 1. If the last pivot is zero,
 				// it is set to 0 and the fit has no z² term.
-				l[9] = lines[8][8] == 0 ? 0 : 1;
+				l[9] = Math.Abs(lines[8][8]) < tolerance ? 0 : 1;
 				// i
 				for(int i = 8; i >= 0; i--)
 				{
 					// l[i] is still 0 here, so row·l sums only the known later terms. A zero pivot
 					// leaves a free coefficient, which is set to 1.
-					l[i] = lines[i][i] == 0 ? 1 : -(lines[i] * l) / lines[i][i];
+					l[i] = Math.Abs(lines[i][i]) < tolerance ? 1 : -(lines[i] * l) / lines[i][i];
 				}
 
 				coefficients = l;
@@ -135,7 +139,7 @@ namespace Mivinia.AutomationTools.Utility
 			void EliminateColumn(int row)
 			{
 				SwapLines(row, FindPivotLine(row, row));
-				if(lines[row][row] != 0)
+				if(Math.Abs(lines[row][row]) >= tolerance)
 					EliminateOtherLines(row, row);
 			}
 
