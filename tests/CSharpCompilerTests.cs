@@ -49,8 +49,13 @@ namespace Mivinia.AutomationTools.Tests
             compiler.Compile();
 
             Assert.True(File.Exists(path));
-            Assert.Equal(path, compiler.OutputAssembly.Location);
             Assert.Equal(10, RunTwice(compiler, 5));
+
+            // A rebuild to the same file loads the new code.
+            compiler.Text = Script.Replace("value * 2", "value * 3");
+            compiler.Compile();
+            Assert.True(compiler.IsCompilationSuccessfull());
+            Assert.Equal(15, RunTwice(compiler, 5));
         }
 
         [Fact]

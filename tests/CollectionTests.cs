@@ -54,7 +54,8 @@ namespace Mivinia.AutomationTools.Tests
             object sender = null;
             wrapper.CollectionChanged += (s, e) => { sender = s; events.Add(e); };
 
-            list.AddRange(new[] { 4, 5 });
+            int next = 4;
+            list.AddRange(Enumerable.Range(0, 2).Select(i => next++));
             Assert.Single(events);
             Assert.Equal(NotifyCollectionChangedAction.Add, events[0].Action);
             Assert.Equal(3, events[0].NewStartingIndex);
@@ -75,6 +76,12 @@ namespace Mivinia.AutomationTools.Tests
             var copy = new ReadOnlyList<int>(list.AsEnumerable());
             list.Add(7);
             Assert.Equal(5, copy.Count);
+
+            // The source list does not keep a dropped wrapper alive.
+            var dropped = Task.Run(() => new WeakReference(new ObservableReadOnlyList<int>(list))).Result;
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.False(dropped.IsAlive);
         }
 
         [Fact]
@@ -120,7 +127,7 @@ namespace Mivinia.AutomationTools.Tests
             Assert.Equal(0.5, table.LinearInterpolate(1.5), 9);
             Assert.Equal(-1, table.LinearInterpolate(3), 9);
             Assert.Equal(-1, table.LinearInterpolate(-1), 9);
-            Assert.Throws<Exception>(() => table.Take(1).LinearInterpolate(0));
+            Assert.Throws<Exception>(() => table.Take(1).LinearInterpolate(3));
         }
 
         [Fact]

@@ -77,6 +77,7 @@ namespace Mivinia.AutomationTools.Tests
         {
             var rect = new Rect(1.5, 2, 3, 4);
             Assert.Equal(rect, RectHelper.FromXElement(rect.ToXElement("R")));
+            Assert.True(RectHelper.FromXElement(Rect.Empty.ToXElement("R")).IsEmpty);
             Assert.Equal(new Rect(2.25, 3, 1.5, 2), rect.Scale(0.5));
             Assert.Equal(new Int32Rect(2, 2, 3, 4), rect.ToInt32Rect());
 

@@ -109,6 +109,9 @@ namespace Mivinia.AutomationTools.Tests
                 premultiplied.SetPixel(0, 0, new Color { R = 1, G = 0.5f, A = 0.5f });
                 Assert.Equal(new byte[] { 0, 63, 127, 127 }, Enumerable.Range(0, 4).Select(i => Marshal.ReadByte(premultiplied.Data, i)));
                 Assert.Equal(1, premultiplied.GetPixel(0, 0).R, 2);
+
+                premultiplied.SetPixel(0, 0, new Color());
+                Assert.Equal(0, premultiplied.GetPixel(0, 0).R);
             });
         }
 

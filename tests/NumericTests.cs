@@ -84,6 +84,7 @@ namespace Mivinia.AutomationTools.Tests
             Assert.Equal(10, overlap.Max);
             Assert.True(overlap.ExcludeMin);
             Assert.True(overlap.ExcludeMax);
+            Assert.True(RangeHelper.Intersect(new Range<double>(0, 10, false, false), new Range<double>(0, 5, true, false)).ExcludeMin);
 
             var empty = RangeHelper.Intersect(new Range<double>(0, 1, false, false), new Range<double>(2, 3, false, false));
             Assert.Equal(0, empty.GetLength());

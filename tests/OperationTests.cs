@@ -69,6 +69,15 @@ namespace Mivinia.AutomationTools.Tests
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
             Assert.Equal(OperationMakerStatusEnum.Idle, maker.Status);
             Assert.Null(maker.InternalOperationTokenSource);
+
+            // A run started as soon as the previous one is Idle ends on its own outcome.
+            var tokens = new OperationTokensCollection(new OperationTokenSource());
+            var quick = new OperationMaker("quick", t => Task.CompletedTask);
+            Task next = null;
+            quick.StatusChanged += (s, e) => { if (quick.Status == OperationMakerStatusEnum.Idle && next == null) next = quick.Run(tokens); };
+            await quick.Run(tokens);
+            await next;
+            await quick;
         }
 
         [Fact]

@@ -33,10 +33,21 @@ namespace Mivinia.AutomationTools.Utility.Wcf
             serviceHost.Singleton();
             serviceHost.SetUseSynchronizationContext(false);
 
-            serviceHost.AddServiceEndpoint(typeof(TContract), new NetTcpBinding { ReceiveTimeout = TimeSpan.MaxValue, Security = new NetTcpSecurity { Mode = SecurityMode.None }, TransferMode = transferMode}, string.Empty);
+            serviceHost.AddServiceEndpoint(typeof(TContract), new NetTcpBinding { ReceiveTimeout = TimeSpan.MaxValue, Security = new NetTcpSecurity { Mode = SecurityMode.Transport }, TransferMode = transferMode}, string.Empty);
 
             if (openService)
-                serviceHost.Open();
+            {
+                try
+                {
+                    serviceHost.Open();
+                }
+                catch
+                {
+                    // A host that failed to open is released before the failure reaches the caller.
+                    serviceHost.Abort();
+                    throw;
+                }
+            }
 
             return serviceHost;
         }
@@ -50,7 +61,7 @@ namespace Mivinia.AutomationTools.Utility.Wcf
         public static TContract CreateDefaultServiceProxy<TContract>(NetTcpUrl serviceUrl, TimeSpan sendTimeout, TransferMode transferMode = TransferMode.Buffered, long maxReceivedMessageSize = 65536)
         {
             return ChannelFactory<TContract>.CreateChannel(
-                new NetTcpBinding { SendTimeout = sendTimeout, Security = new NetTcpSecurity { Mode = SecurityMode.None }, TransferMode = transferMode, MaxReceivedMessageSize = maxReceivedMessageSize },
+                new NetTcpBinding { SendTimeout = sendTimeout, Security = new NetTcpSecurity { Mode = SecurityMode.Transport }, TransferMode = transferMode, MaxReceivedMessageSize = maxReceivedMessageSize },
                 new EndpointAddress(serviceUrl.ToString()));
         }
 
@@ -63,7 +74,7 @@ namespace Mivinia.AutomationTools.Utility.Wcf
         public static ChannelFactory<TContract> CreateDefaultChannelFactory<TContract>(NetTcpUrl serviceUrl, TimeSpan sendTimeout, TransferMode transferMode = TransferMode.Buffered, long maxReceivedMessageSize = 65536)
         {
             return new ChannelFactory<TContract>(
-                new NetTcpBinding { SendTimeout = sendTimeout, Security = new NetTcpSecurity { Mode = SecurityMode.None }, TransferMode = transferMode, MaxReceivedMessageSize = maxReceivedMessageSize},
+                new NetTcpBinding { SendTimeout = sendTimeout, Security = new NetTcpSecurity { Mode = SecurityMode.Transport }, TransferMode = transferMode, MaxReceivedMessageSize = maxReceivedMessageSize},
                 new EndpointAddress(serviceUrl.ToString()));
         }
 
@@ -154,6 +165,11 @@ namespace Mivinia.AutomationTools.Utility.Wcf
             if (metadataBehavior == null)
             {
                 serviceHost.Description.Behaviors.Add(new ServiceMetadataBehavior { HttpGetEnabled = true, HttpGetUrl = new Uri(httpGetUrl) });
+            }
+            else
+            {
+                metadataBehavior.HttpGetEnabled = true;
+                metadataBehavior.HttpGetUrl = httpUrl;
             }
         }
 

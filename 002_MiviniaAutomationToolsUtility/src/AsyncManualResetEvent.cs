@@ -108,11 +108,15 @@ namespace Mivinia.AutomationTools.Utility
 				return;
 
 			// When the current source has already completed, a separate source cancelled with the
-			// token replaces it.
+			// token replaces it. If another thread replaced the source meanwhile, the loop rereads
+			// it, and a pending one is cancelled in place.
 			var canceledTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 			canceledTcs.TrySetCanceled(cancellationToken);
 			while (!tcs.Task.IsCanceled && Interlocked.CompareExchange(ref this.tcs, canceledTcs, tcs) != tcs)
 			{
+				tcs = this.tcs;
+				if (tcs.TrySetCanceled())
+					return;
 			}
 		}
 

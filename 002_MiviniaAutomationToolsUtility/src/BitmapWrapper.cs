@@ -61,8 +61,10 @@ namespace Mivinia.AutomationTools.Utility
          // Copies the whole block including row padding, Height × Stride bytes.
          Marshal.Copy(Data, dataBuffer, 0, Height * Stride);
 
-         // Writing starts at the beginning, so a reused stream is overwritten from its start.
+         // Writing starts at the beginning, so a reused stream is overwritten from its start, and
+         // it is cut to this frame so no bytes of a larger earlier frame remain.
          ms.Seek(0, SeekOrigin.Begin);
+         ms.SetLength(0);
 
          // The writer is not disposed, since disposing a BinaryWriter closes the stream it wraps.
          var bw = new BinaryWriter(ms);

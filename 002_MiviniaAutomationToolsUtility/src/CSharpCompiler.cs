@@ -207,9 +207,11 @@ namespace Mivinia.AutomationTools.Utility
             {
                 EmitResult = compilation.Emit(OutputAssemblyPath);
 
+                // Loaded from the file's bytes, so the file is not locked for the next emit and a
+                // rebuild to the same path loads the new assembly.
                 if (EmitResult.Success)
                 {
-                    OutputAssembly = Assembly.LoadFrom(OutputAssemblyPath);
+                    OutputAssembly = Assembly.Load(File.ReadAllBytes(OutputAssemblyPath));
                 }
                 else
                 {

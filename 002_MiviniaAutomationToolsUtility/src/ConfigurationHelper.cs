@@ -16,7 +16,9 @@ namespace Mivinia.AutomationTools.Utility
 		public static string CurrentAppDomainConfigFilePath
 		{
 			get { return AppDomain.CurrentDomain.SetupInformation.ConfigurationFile; }
-			set { AppDomain.CurrentDomain.SetupInformation.ConfigurationFile = value; }
+			// SetupInformation returns a copy, so the domain's own setting is changed through its
+			// APP_CONFIG_FILE entry.
+			set { AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", value); }
 		}
 
 		public static string AppConfigFile

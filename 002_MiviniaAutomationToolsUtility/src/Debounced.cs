@@ -68,8 +68,13 @@ namespace Mivinia.AutomationTools.Utility
         private async void OnTimer(object a)
         {
             // Set before the callback, so calls made during it go to nextTcs and not the task
-            // being completed.
-            lock (locker) state = State.Running;
+            // being completed. A firing that a call rescheduled after it had already fired finds
+            // no debounce pending and does nothing.
+            lock (locker)
+            {
+                if (state != State.Debouncing) return;
+                state = State.Running;
+            }
             try
             {
                 await callback().ConfigureAwait(false);

@@ -90,6 +90,8 @@ namespace Mivinia.AutomationTools.Utility
 					// straight colour. Byte 64 with alpha 128 gives 0.5. Results above 1 are
 					// clamped by the Color setters.
 					float alpha = *(pbgraptr + 3) / 255.0f;
+					// A fully transparent pixel holds no colour; it reads as transparent black.
+					if (alpha == 0) return new BitmapWrapper.Color();
 
 					return new BitmapWrapper.Color()
 					{
@@ -387,7 +389,9 @@ namespace Mivinia.AutomationTools.Utility
 				for (int j = 0; j < bitmap.Height; j++)
 				{
 					// Scales each pixel so its local brightness lands at 0.5, so an illumination
-					// of 0.25 doubles the channels. Alpha is scaled too and clamped to 1.
+					// of 0.25 doubles the channels. Alpha is scaled too and clamped to 1. A black
+					// region, of illumination 0, has nothing to scale and is left as it is.
+					if (illumination[i, j] == 0) continue;
 					bitmap.SetPixel(i, j, bitmap.GetPixel(i, j) * (0.5f / (float)illumination[i, j]));
 				}
 			}

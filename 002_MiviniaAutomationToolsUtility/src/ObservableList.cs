@@ -63,10 +63,12 @@ namespace Mivinia.AutomationTools.Utility
 			// item. With Count 3, adding two items reports a start index of 3.
 			CheckReentrancy();
 			var index = Count;
-			foreach(var el in enumerable)
+			// Copied first, so a sequence is walked once and the notice lists the items added.
+			var items = new List<T>(enumerable);
+			foreach(var el in items)
 				Items.Add(el);
 
-			OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, new List<T>(enumerable), index));
+			OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, items, index));
 			OnPropertyChanged(new PropertyChangedEventArgs("Count"));
 			// "Item[]" is the indexer property name that bindings listen for.
 			OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));

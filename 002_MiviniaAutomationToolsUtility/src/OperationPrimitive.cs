@@ -138,6 +138,7 @@ namespace Mivinia.AutomationTools.Utility
                 Status = OperationMakerStatusEnum.Running;
             }
 
+            var runTcs = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
             try
             {
                 try
@@ -147,9 +148,10 @@ namespace Mivinia.AutomationTools.Utility
                     IsControlledByExternalCode = true;
                     InternalOperationTokenSource = null;
                     Tokens = tokens;
-                    // Each run gets a fresh source. Continuations of awaiters run asynchronously,
+                    // Each run gets a fresh source and completes only its own, even when a new run
+                    // starts once this one is Idle. Continuations of awaiters run asynchronously,
                     // not inline inside SetResult or SetException.
-                    awaiterTcs = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+                    awaiterTcs = runTcs;
 
                     await Task.Run(DoOperationPrim).ConfigureAwait(false);
                 }
@@ -163,18 +165,18 @@ namespace Mivinia.AutomationTools.Utility
             {
                 // Awaiters of this object see the same outcome, and the Run caller still gets the
                 // exception.
-                awaiterTcs.SetCanceled();
+                runTcs.SetCanceled();
 
                 throw;
             }
             catch (Exception ex)
             {
-                awaiterTcs.SetException(ex);
+                runTcs.SetException(ex);
 
                 throw;
             }
 
-            awaiterTcs.SetResult(null);
+            runTcs.SetResult(null);
         }
 
         public async Task Run()
@@ -185,13 +187,14 @@ namespace Mivinia.AutomationTools.Utility
                 Status = OperationMakerStatusEnum.Running;
             }
 
+            var runTcs = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
             try
             {
                 try
                 {
                     InternalOperationTokenSource = new OperationTokenSource();
                     Tokens = new OperationTokensCollection(InternalOperationTokenSource);
-                    awaiterTcs = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+                    awaiterTcs = runTcs;
 
                     InternalOperationTokenSource.ExceptionGenerated += InternalOperationTokenSource_ExceptionGenerated;
                     InternalOperationTokenSource.IsPausedChanged += InternalOperationTokenSource_IsPausedChanged;
@@ -212,18 +215,18 @@ namespace Mivinia.AutomationTools.Utility
             }
             catch (OperationCanceledException)
             {
-                awaiterTcs.SetCanceled();
+                runTcs.SetCanceled();
 
                 throw;
             }
             catch (Exception ex)
             {
-                awaiterTcs.SetException(ex);
+                runTcs.SetException(ex);
 
                 throw;
             }
 
-            awaiterTcs.SetResult(null);
+            runTcs.SetResult(null);
         }
 
         public void ReportException(Exception ex)
@@ -242,11 +245,12 @@ namespace Mivinia.AutomationTools.Utility
         #region Awaitable
 
         /// <summary>
-        /// Makes the instance awaitable; await observes the outcome of the latest run.
+        /// Makes the instance awaitable; await observes the outcome of the latest run, and completes
+        /// at once before the first run.
         /// </summary>
         public TaskAwaiter<object> GetAwaiter()
         {
-            return awaiterTcs.Task.GetAwaiter();
+            return (awaiterTcs?.Task ?? Task.FromResult<object>(null)).GetAwaiter();
         }
 
         private TaskCompletionSource<object> awaiterTcs;

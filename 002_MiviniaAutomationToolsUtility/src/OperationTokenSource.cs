@@ -268,10 +268,8 @@ namespace Mivinia.AutomationTools.Utility {
                     }
 
                     if (invokePauseEvent != null) {
-                        try {
-                            await EventHandlerHelper.InvokeInParallel(invokePauseEvent).ConfigureAwait(false);
-                        }
-                        catch { }
+                        // A failing pause handler ends in the catch below, as in RequestPause.
+                        await EventHandlerHelper.InvokeInParallel(invokePauseEvent).ConfigureAwait(false);
                     }
 
                     await waitBarriersPausedAsync.ConfigureAwait(false);

@@ -68,9 +68,10 @@ namespace Mivinia.AutomationTools.Utility
             // Touching ranges give a zero-length range, such as [0,5] and [5,9] giving [5,5], not
             // the empty result.
             if (max >= min)
+                // A bound shared by both ranges is excluded when either range excludes it.
                 return new Range<double>(min, max, 
-                    min == range1.Min ? range1.ExcludeMin : range2.ExcludeMin, 
-                    max == range1.Max ? range1.ExcludeMax : range2.ExcludeMax);
+                    (min == range1.Min && range1.ExcludeMin) || (min == range2.Min && range2.ExcludeMin),
+                    (max == range1.Max && range1.ExcludeMax) || (max == range2.Max && range2.ExcludeMax));
             return new Range<double>(0, 0, true, true);
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -70,13 +71,21 @@ namespace Mivinia.AutomationTools.Utility
 	/// </summary>
 	public class ObservableReadOnlyList<T> : ReadOnlyList<T>, INotifyCollectionChanged, INotifyPropertyChanged
 	{
+		private readonly NotifyCollectionChangedEventHandler collectionChangedHandler;
+		private readonly PropertyChangedEventHandler propertyChangedHandler;
+
 		public ObservableReadOnlyList(IObservableList<T> list)
 			: base(list)
 		{
 			Requires.NotNull(list, nameof(list));
 
-			list.CollectionChanged += List_CollectionChanged;
-			list.PropertyChanged += List_PropertyChanged;
+			// The handlers reach this wrapper through a weak reference, so the source list does not
+			// keep it alive and the finalizer below can run.
+			var self = new WeakReference<ObservableReadOnlyList<T>>(this);
+			collectionChangedHandler = (s, e) => { if (self.TryGetTarget(out var target)) target.List_CollectionChanged(s, e); };
+			propertyChangedHandler = (s, e) => { if (self.TryGetTarget(out var target)) target.List_PropertyChanged(s, e); };
+			list.CollectionChanged += collectionChangedHandler;
+			list.PropertyChanged += propertyChangedHandler;
 		}
 
 		/// <summary>
@@ -84,8 +93,8 @@ namespace Mivinia.AutomationTools.Utility
 		/// </summary>
 		~ObservableReadOnlyList()
 		{
-			((IObservableList<T>)list).CollectionChanged -= List_CollectionChanged;
-			((IObservableList<T>)list).PropertyChanged -= List_PropertyChanged;
+			((IObservableList<T>)list).CollectionChanged -= collectionChangedHandler;
+			((IObservableList<T>)list).PropertyChanged -= propertyChangedHandler;
 		}
 
 		private void List_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)

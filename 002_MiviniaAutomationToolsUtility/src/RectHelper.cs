@@ -18,8 +18,10 @@ namespace Mivinia.AutomationTools.Utility
 
         public static Rect FromXElement(XElement element)
         {
-            // A missing attribute makes the double cast throw. A negative width or height makes
-            // the Rect constructor throw ArgumentException.
+            // A missing attribute makes the double cast throw. An empty rect is written with a
+            // width of -Infinity, and any other negative width or height makes the Rect
+            // constructor throw ArgumentException.
+            if (double.IsNegativeInfinity((double)element.Attribute("Width"))) return Rect.Empty;
             return new Rect((double)element.Attribute("X"), (double)element.Attribute("Y"), (double)element.Attribute("Width"), (double)element.Attribute("Height"));
         }
 

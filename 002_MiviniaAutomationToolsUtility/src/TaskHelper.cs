@@ -207,6 +207,11 @@ namespace Mivinia.AutomationTools.Utility
                 if (ex.CancellationToken != cts.Token)
                     throw;
             }
+            finally
+            {
+                // Releases the registration on the caller's token and the duration timer.
+                cts.Dispose();
+            }
         }
 
         public static Task<TaskStatus> WhenFinished(this Task task)
