@@ -5,9 +5,13 @@ using System.Threading;
 
 namespace Mivinia.AutomationTools.Utility
 {
-	public partial class ObservableCollectionSynchronizationWrapper<TCollection, TElement> : INotifyCollectionChanged, IEnumerable<TElement>
+	public class ObservableCollectionSynchronizationWrapper<TCollection, TElement> : INotifyCollectionChanged, IEnumerable<TElement>
 		where TCollection : INotifyCollectionChanged, IEnumerable<TElement>
 	{
+		/// <summary>
+		/// The context of the thread that built the wrapper; notices are raised on it.
+		/// </summary>
+		private SynchronizationContext synchronizationContext;
 		private TCollection collection;
 		public ObservableCollectionSynchronizationWrapper(TCollection collection)
 		{
