@@ -164,7 +164,7 @@ namespace Mivinia.AutomationTools.Utility.Wcf
             var metadataBehavior = serviceHost.Description.Behaviors.Find<ServiceMetadataBehavior>();
             if (metadataBehavior == null)
             {
-                serviceHost.Description.Behaviors.Add(new ServiceMetadataBehavior { HttpGetEnabled = true, HttpGetUrl = new Uri(httpGetUrl) });
+                serviceHost.Description.Behaviors.Add(new ServiceMetadataBehavior { HttpGetEnabled = true, HttpGetUrl = httpUrl });
             }
             else
             {

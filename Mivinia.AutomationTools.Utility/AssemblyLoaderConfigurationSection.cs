@@ -139,9 +139,7 @@ namespace Mivinia.AutomationTools.Utility
 		/// </summary>
 		private static AssemblyLoaderConfigurationSection CreateDefaultSection()
 		{
-			AssemblyLoaderConfigurationSection configSection = new AssemblyLoaderConfigurationSection();
-
-			return configSection;
+			return new AssemblyLoaderConfigurationSection();
 		}
 	}
 }

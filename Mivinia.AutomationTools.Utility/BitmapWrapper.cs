@@ -126,9 +126,7 @@ namespace Mivinia.AutomationTools.Utility
          // pointer may be kept after the action returns.
          fixed (byte* data = bytes)
          {
-            IntPtr data_ptr = (IntPtr)data;
-
-            var wrapper = new BitmapWrapper(null, data_ptr, format, bitsPerPixel, stride, width, height);
+            var wrapper = new BitmapWrapper(null, (IntPtr)data, format, bitsPerPixel, stride, width, height);
 
             action.Invoke(wrapper);
          }

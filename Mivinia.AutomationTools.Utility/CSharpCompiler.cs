@@ -253,9 +253,7 @@ namespace Mivinia.AutomationTools.Utility
                     // A call matches when the first name inside it is exactly the method name.
                     // This holds for plain calls as written by the inserter; for a qualified call
                     // like "A.name(3)" the first name is "A".
-                    var isCheckpointCall = invocation.DescendantNodes(null, false).OfType<NameSyntax>().FirstOrDefault()?.ToString() == checkpointMethodName;
-
-                    return isCheckpointCall;
+                    return invocation.DescendantNodes(null, false).OfType<NameSyntax>().FirstOrDefault()?.ToString() == checkpointMethodName;
                 }).Select(n => n.Parent).ToArray();
 
 

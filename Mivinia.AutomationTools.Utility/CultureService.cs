@@ -27,7 +27,6 @@ namespace Mivinia.AutomationTools.Utility
         static CultureService()
         {
             supportedCultures = new List<CultureInfo>();
-            supportedCultures.Clear();
             supportedCultures.Add(new CultureInfo("en"));
             supportedCultures.Add(new CultureInfo("ru-RU"));
 

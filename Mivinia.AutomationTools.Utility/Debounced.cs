@@ -65,7 +65,7 @@ namespace Mivinia.AutomationTools.Utility
             throw new InvalidOperationException("This line should not be reached");
         }
 
-        private async void OnTimer(object a)
+        private async void OnTimer(object timerState)
         {
             // Set before the callback, so calls made during it go to nextTcs and not the task
             // being completed. A firing that a call rescheduled after it had already fired finds

@@ -132,7 +132,7 @@ namespace Mivinia.AutomationTools.Utility
         {
             // The status is checked and set to Running under the lock, so two concurrent Run calls
             // cannot both see Idle.
-            using (var handle1 = await locker.Enter().ConfigureAwait(false))
+            using (await locker.Enter().ConfigureAwait(false))
             {
                 Requires.That(status == OperationMakerStatusEnum.Idle, "Cannot start new operation: the old one is still running.");
                 Status = OperationMakerStatusEnum.Running;
@@ -181,7 +181,7 @@ namespace Mivinia.AutomationTools.Utility
 
         public async Task Run()
         {
-            using (var handle1 = await locker.Enter().ConfigureAwait(false))
+            using (await locker.Enter().ConfigureAwait(false))
             {
                 Requires.That(status == OperationMakerStatusEnum.Idle, "Cannot start new operation: the old one is still running.");
                 Status = OperationMakerStatusEnum.Running;
@@ -205,7 +205,7 @@ namespace Mivinia.AutomationTools.Utility
                 {
                     // Idle is set and the source is disposed under one lock, so a new Run cannot
                     // install its source before the old one is cleared.
-                    using (var handle1 = await locker.Enter().ConfigureAwait(false))
+                    using (await locker.Enter().ConfigureAwait(false))
                     {
                         Status = OperationMakerStatusEnum.Idle;
                         InternalOperationTokenSource.Dispose();

@@ -114,7 +114,6 @@ namespace Mivinia.AutomationTools.Utility
 				// Fixes the scale by setting the z² coefficient to 1. If the last pivot is zero,
 				// it is set to 0 and the fit has no z² term.
 				l[9] = Math.Abs(lines[8][8]) < tolerance ? 0 : 1;
-				// i
 				for(int i = 8; i >= 0; i--)
 				{
 					// l[i] is still 0 here, so row·l sums only the known later terms. A zero pivot

@@ -39,7 +39,7 @@ namespace Mivinia.AutomationTools.Utility
 			return (string)BaseGetKey(index);
 		}
 
-		public new TElement this[int index]
+		public TElement this[int index]
 		{
 			get { return (TElement) BaseGet(index); }
 			set

@@ -259,13 +259,13 @@ namespace Mivinia.AutomationTools.Utility
         /// </summary>
         public async static Task WhenAllCompletedOrAnyFailed(IEnumerable<Task> tasks)
         {
-            var _tasks = tasks.ToList();
+            var remainingTasks = tasks.ToList();
 
-            while (_tasks.Count > 0)
+            while (remainingTasks.Count > 0)
             {
-                var task = await Task.WhenAny(_tasks).ConfigureAwait(false);
+                var task = await Task.WhenAny(remainingTasks).ConfigureAwait(false);
                 await task.ConfigureAwait(false);
-                _tasks.Remove(task);
+                remainingTasks.Remove(task);
             }
         }
     }
